@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using FakeDilation.ViewModels;
 using Window = Microsoft.UI.Xaml.Window;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace FakeDilation.Pages;
 

@@ -1,0 +1,7 @@
+namespace FakeDilation.Models;
+
+public enum CaptureSourceKind
+{
+    Window,
+    Monitor
+}

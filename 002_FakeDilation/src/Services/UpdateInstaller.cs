@@ -1,0 +1,35 @@
+namespace FakeDilation.Services;
+
+public sealed record UpdateDownloadProgress(long ReceivedBytes, long? TotalBytes);
+
+public static class UpdateInstaller
+{
+    /// <summary>
+    /// Downloads the installer into a temporary folder of its own, reporting the bytes received as
+    /// they arrive, and returns the file's path.
+    /// </summary>
+    public static async Task<string> DownloadAsync(Uri uri, Version version, IProgress<UpdateDownloadProgress>? progress, CancellationToken cancellationToken = default)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "FakeDilation", "update-" + version);
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, $"FakeDilation-Setup-{version}.exe");
+
+        using var http = new HttpClient();
+        using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var total = response.Content.Headers.ContentLength;
+        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+        await using var target = File.Create(path);
+        var buffer = new byte[81920];
+        long received = 0;
+        int read;
+        progress?.Report(new UpdateDownloadProgress(0, total));
+        while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+        {
+            await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+            received += read;
+            progress?.Report(new UpdateDownloadProgress(received, total));
+        }
+        return path;
+    }
+}
