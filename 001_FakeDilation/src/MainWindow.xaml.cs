@@ -14,6 +14,7 @@ public sealed partial class MainWindow : Window
         ["Home"] = typeof(HomePage),
         ["Response"] = typeof(ResponsePage),
         ["Output"] = typeof(OutputPage),
+        ["AvatarSetup"] = typeof(AvatarSetupPage),
         ["Settings"] = typeof(SettingsPage),
         ["About"] = typeof(AboutPage),
     };
