@@ -13,6 +13,9 @@ public sealed class UpdateCoordinator
     public const string ManifestVariable = "FAKEDILATION_UPDATE_MANIFEST";
 
     private readonly UpdateService _service = new();
+    private readonly Uri _manifestUri = Environment.GetEnvironmentVariable(ManifestVariable) is { Length: > 0 } manifest
+        ? new Uri(manifest)
+        : UpdateService.DefaultManifestUri;
 
     public event EventHandler? StateChanged;
 
@@ -22,10 +25,6 @@ public sealed class UpdateCoordinator
 
     public bool IsUpdateAvailable => Result?.IsUpdateAvailable == true;
 
-    public Uri ManifestUri { get; } = Environment.GetEnvironmentVariable(ManifestVariable) is { Length: > 0 } manifest
-        ? new Uri(manifest)
-        : UpdateService.DefaultManifestUri;
-
     /// <summary>
     /// Never throws: a failed check clears the result and sets CheckFailed.
     /// </summary>
@@ -33,7 +32,7 @@ public sealed class UpdateCoordinator
     {
         try
         {
-            Result = await _service.CheckAsync(currentVersion, ManifestUri);
+            Result = await _service.CheckAsync(currentVersion, _manifestUri);
             CheckFailed = false;
         }
         catch (Exception)
