@@ -63,7 +63,7 @@ public sealed class GraphicsCaptureService : ICaptureService, IAsyncDisposable
     private float ReadFrame(string path)
     {
         using var decoded = SKBitmap.Decode(path) ?? throw new InvalidDataException("The window image could not be read.");
-        using var bitmap = decoded.ColorType == SKColorType.Bgra8888 ? decoded.Copy() : decoded.Copy(SKColorType.Bgra8888);
+        using var bitmap = decoded.Copy(SKColorType.Bgra8888);
         var pixels = bitmap.Bytes;
         var brightness = LuminanceAnalyzer.CalculateBgra(pixels, bitmap.Width, bitmap.Height, bitmap.RowBytes);
         var frame = new byte[bitmap.Width * bitmap.Height * 4];

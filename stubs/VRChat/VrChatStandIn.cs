@@ -88,8 +88,6 @@ public sealed class VrChatStandIn : IAsyncDisposable
             text.Append(' ').Append(tag switch
             {
                 'f' => BinaryPrimitives.ReadSingleBigEndian(packet.AsSpan(Advance(ref offset, 4))).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture),
-                'i' => BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(Advance(ref offset, 4))).ToString(),
-                's' => ReadString(packet, ref offset),
                 'T' => "True",
                 'F' => "False",
                 _ => throw new InvalidDataException("Unsupported OSC type tag " + tag)

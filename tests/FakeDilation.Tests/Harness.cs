@@ -95,6 +95,15 @@ internal sealed class Harness : IAsyncDisposable
     /// </summary>
     public IReadOnlyList<string> Messages => _messages.ToArray();
 
+    /// <summary>
+    /// Writes the settings file that the next view model loads.
+    /// </summary>
+    public void WriteSettings(string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+        File.WriteAllText(SettingsPath, json);
+    }
+
     public async Task<MainViewModel> StartAsync()
     {
         ViewModel = await Ui.Run(() => new MainViewModel(DispatcherQueue.GetForCurrentThread()));

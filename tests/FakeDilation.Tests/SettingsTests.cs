@@ -6,13 +6,6 @@ namespace FakeDilation.Tests;
 
 public class SettingsTests
 {
-    private static async Task<MainViewModel> StartWithSettingsAsync(Harness harness, string json)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(harness.SettingsPath)!);
-        await File.WriteAllTextAsync(harness.SettingsPath, json);
-        return await harness.StartAsync();
-    }
-
     [Fact]
     public async Task Settings_AChangeIsSaved_AndANewViewModelLoadsIt()
     {
@@ -43,10 +36,11 @@ public class SettingsTests
     {
         await using (var harness = new Harness())
         {
-            var viewModel = await StartWithSettingsAsync(harness, """
+            harness.WriteSettings("""
                 { "Gamma": 9, "Smoothing": 0, "PupilMax": 1.5, "MaxChangePerSecond": 7, "Deadband": -1,
                   "MinBrightness": 0.8, "MaxBrightness": 0.4, "UseResonite": true, "UseChilloutVr": true }
                 """);
+            var viewModel = await harness.StartAsync();
             Assert.Equal((4.0, 0.01, 1.0, 2.0, 0.0), (viewModel.Gamma, viewModel.Smoothing, viewModel.PupilMax, viewModel.MaxChangePerSecond, viewModel.Deadband));
             // An inverted brightness range is reset whole, and Resonite wins over ChilloutVR.
             Assert.Equal((0.05, 0.95), (viewModel.MinBrightness, viewModel.MaxBrightness));
@@ -55,7 +49,8 @@ public class SettingsTests
 
         await using (var harness = new Harness())
         {
-            var viewModel = await StartWithSettingsAsync(harness, """{ "Gamma": 2, """);
+            harness.WriteSettings("""{ "Gamma": 2, """);
+            var viewModel = await harness.StartAsync();
             Assert.Equal((1.0, "FT", 250, false), (viewModel.Gamma, viewModel.ParameterPrefix, viewModel.UpdateIntervalMs, viewModel.UseResonite));
         }
     }

@@ -20,10 +20,7 @@ public class TrackingTests
     {
         var harness = new Harness();
         if (settingsJson is not null)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(harness.SettingsPath)!);
-            File.WriteAllText(harness.SettingsPath, settingsJson);
-        }
+            harness.WriteSettings(settingsJson);
         harness.ShowWindow(grey);
         var viewModel = await harness.StartAsync();
         await Ui.Run(async () =>
