@@ -13,9 +13,14 @@ public class SettingsTests
         var first = await harness.StartAsync();
         await Ui.Run(() =>
         {
-            first.Gamma = 2.25;
             first.SendLeft = false;
-            first.ParameterPrefix = "Eyes";
+            // As a slider drag gives them: many changes in a row, each saved while the last is
+            // still being written.
+            for (var step = 40; step >= 0; step--)
+            {
+                first.Gamma = 2.25 + step / 64.0;
+                first.ParameterPrefix = "Eyes" + new string('s', step);
+            }
         });
         await Harness.WaitUntil(() => File.Exists(harness.SettingsPath) && File.ReadAllText(harness.SettingsPath).Contains("\"Eyes\""));
         await Ui.Run(() => first.DisposeAsync().AsTask());

@@ -82,6 +82,25 @@ public class TrackingTests
     }
 
     [Fact]
+    public async Task Tracking_ShowsASendThatFails_InsteadOfReportingTrackingActive()
+    {
+        await using var harness = new Harness();
+        harness.ShowWindow(64, "Resonite");
+        var viewModel = await harness.StartAsync();
+        await Ui.Run(async () =>
+        {
+            viewModel.UseResonite = true;
+            await viewModel.StartCommand.ExecuteAsync(null);
+        });
+        Assert.Equal("Brightness tracking active.", viewModel.Status);
+
+        // A base path edited while tracking, here without its leading slash.
+        await Ui.Run(() => viewModel.ResoniteOscBasePath = "FakeDilation");
+        harness.ShowWindow(200, "Resonite");
+        await Harness.WaitUntil(() => viewModel.Status.StartsWith("OSC send failed: Resonite OSC base path must start with /", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public async Task Target_CannotChangeWhileTracking()
     {
         await using var harness = await TrackAsync(64);

@@ -774,7 +774,8 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
             LivePupil = pupil;
             AddHistory(BrightnessHistory, brightness);
             AddHistory(PupilHistory, pupil);
-            SendOutputs(pupil, false);
+            try { SendOutputs(pupil, false); }
+            catch (Exception ex) { Status = "OSC send failed: " + ex.Message; }
         });
     }
 

@@ -28,6 +28,7 @@ public sealed class GraphicsCaptureService : ICaptureService, IAsyncDisposable
     private readonly SemaphoreSlim _frameSignal = new(0, 1);
     private CancellationTokenSource? _activeIntervalDelay;
     private Direct3D11CaptureFrame? _latestFrame;
+    private Windows.Graphics.SizeInt32 _poolSize;
     private const int SampleColumns = 8;
     private const int SampleRows = 5;
     private const int SampleTileSize = 8;
@@ -78,6 +79,7 @@ public sealed class GraphicsCaptureService : ICaptureService, IAsyncDisposable
                 Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized,
                 2,
                 captureItem.Size);
+            _poolSize = captureItem.Size;
             _pool.FrameArrived += OnFrameArrived;
             _session = _pool.CreateCaptureSession(captureItem);
             _session.IsCursorCaptureEnabled = false;
@@ -112,6 +114,13 @@ public sealed class GraphicsCaptureService : ICaptureService, IAsyncDisposable
             // throwing.
             if (_frameSignal.CurrentCount == 0)
                 _frameSignal.Release();
+            // Frames keep the pool's size, cropped or padded, when the window is resized; the pool
+            // is recreated at the new size so the following frames cover the whole window.
+            if (frame is not null && !frame.ContentSize.Equals(_poolSize) && _winRtDevice is { } device)
+            {
+                _poolSize = frame.ContentSize;
+                sender.Recreate(device, Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, _poolSize);
+            }
         }
         catch (Exception ex) { Warning?.Invoke(this, $"Capture frame failed: {ex.Message}"); }
     }

@@ -115,8 +115,8 @@ public sealed class OscQueryDiscoveryService : IOscQueryDiscoveryService, IAsync
             var root = Path.GetFullPath(Path.Combine(local, "..", "LocalLow", "VRChat", "VRChat", "OSC"));
             if (!Directory.Exists(root)) return "Unknown avatar";
             // Searches every subfolder for a file named after the avatar id and takes the first
-            // match.
-            var file = Directory.EnumerateFiles(root, avatarId + ".json", SearchOption.AllDirectories).FirstOrDefault();
+            // match; only the id's last path segment is used, so the search stays in the OSC folder.
+            var file = Directory.EnumerateFiles(root, Path.GetFileName(avatarId) + ".json", SearchOption.AllDirectories).FirstOrDefault();
             if (file is null) return "Unknown avatar";
             using var document = JsonDocument.Parse(File.ReadAllText(file));
             return document.RootElement.TryGetProperty("name", out var name) && !string.IsNullOrWhiteSpace(name.GetString()) ? name.GetString()! : "Unknown avatar";

@@ -5,6 +5,9 @@ namespace FakeDilation.Services;
 public sealed class SettingsService : ISettingsService
 {
     private readonly string _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FakeDilation", "settings.json");
+    // Writes run one at a time, in the order asked: overlapping writes to one file would leave a
+    // shorter text followed by a longer one's tail, which Load rejects.
+    private readonly SemaphoreSlim _writeGate = new(1, 1);
 
     public AppSettings Load()
     {
@@ -33,6 +36,9 @@ public sealed class SettingsService : ISettingsService
         // The folder is created first because WriteAllTextAsync does not create missing
         // directories.
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        await File.WriteAllTextAsync(_path, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+        var json = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });
+        await _writeGate.WaitAsync();
+        try { await File.WriteAllTextAsync(_path, json); }
+        finally { _writeGate.Release(); }
     }
 }
