@@ -16,12 +16,12 @@ public class TrackingTests
         .Where(m => m.StartsWith(Dilation, StringComparison.Ordinal))
         .Select(m => double.Parse(m[Dilation.Length..], CultureInfo.InvariantCulture)).ToArray();
 
-    private static async Task<Harness> TrackAsync(byte grey, string? settingsJson = null)
+    private static async Task<Harness> TrackAsync(byte grey, string? settingsJson = null, string target = "VRChat")
     {
         var harness = new Harness();
         if (settingsJson is not null)
             harness.WriteSettings(settingsJson);
-        harness.ShowWindow(grey);
+        harness.ShowWindow(grey, target);
         var viewModel = await harness.StartAsync();
         await Ui.Run(async () =>
         {
@@ -84,14 +84,8 @@ public class TrackingTests
     [Fact]
     public async Task Tracking_ShowsASendThatFails_InsteadOfReportingTrackingActive()
     {
-        await using var harness = new Harness();
-        harness.ShowWindow(64, "Resonite");
-        var viewModel = await harness.StartAsync();
-        await Ui.Run(async () =>
-        {
-            viewModel.UseResonite = true;
-            await viewModel.StartCommand.ExecuteAsync(null);
-        });
+        await using var harness = await TrackAsync(64, """{ "UseResonite": true }""", "Resonite");
+        var viewModel = harness.ViewModel;
         Assert.Equal("Brightness tracking active.", viewModel.Status);
 
         // A base path edited while tracking, here without its leading slash.
