@@ -1,5 +1,5 @@
 // Stand-in for the Windows window capture (Windows Graphics Capture and Direct3D 11), which Linux
-// lacks; the desktop build compiles it in place of 002_FakeDilation/src/Services/GraphicsCaptureService.cs.
+// lacks; the desktop build compiles it in place of Services/GraphicsCaptureService.cs.
 // A game's window is an image file: FAKEDILATION_CAPTURE_DIR holds one PNG per open window, named
 // after the target (VRChat.png, Resonite.png, ChilloutVR.png). While capturing, the file is read
 // again every interval; when it is gone, the window counts as closed.
