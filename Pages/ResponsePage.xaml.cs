@@ -10,8 +10,7 @@ namespace FakeDilation.Pages;
 
 public sealed partial class ResponsePage : Page
 {
-    public MainViewModel? ViewModel =>
-        ((App)Application.Current).ViewModel;
+    public MainViewModel ViewModel => ((App)Application.Current).ViewModel;
 
     public ResponsePage()
     {
@@ -36,8 +35,7 @@ public sealed partial class ResponsePage : Page
                 {
                     new TextBlock
                     {
-                        Text =
-                            $"Save the current response settings for {ViewModel!.ActiveAvatarName}."
+                        Text = $"Save the current response settings for {ViewModel.ActiveAvatarName}."
                     },
 
                     nameBox
@@ -49,20 +47,16 @@ public sealed partial class ResponsePage : Page
             XamlRoot = XamlRoot
         };
 
-        var result =
-            await dialog.ShowAsync();
-
         // Cancel, closing the dialog, or Escape all return something other than Primary, so only
         // an explicit Save reaches the view model.
-        if (result != ContentDialogResult.Primary)
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
         {
             return;
         }
 
         try
         {
-            ViewModel!.SaveResponsePreset(
-                nameBox.Text);
+            ViewModel.SaveResponsePreset(nameBox.Text);
         }
         catch (Exception ex)
         {
@@ -80,20 +74,15 @@ public sealed partial class ResponsePage : Page
         }
     }
 
-    private void ApplyPreset_Click(
-        object sender,
-        RoutedEventArgs e)
+    private void ApplyPreset_Click(object sender, RoutedEventArgs e)
     {
-        ViewModel!.ApplySelectedResponsePreset();
+        ViewModel.ApplySelectedResponsePreset();
     }
 
-    private async void DeletePreset_Click(
-        object sender,
-        RoutedEventArgs e)
+    private async void DeletePreset_Click(object sender, RoutedEventArgs e)
     {
         // The preset is captured before awaiting so the dialog names the one chosen at click time.
-        var preset =
-            ViewModel!.SelectedResponsePreset;
+        var preset = ViewModel.SelectedResponsePreset;
 
         // The Delete button is enabled only when a preset is selected, but the selection can be
         // cleared between the click and this read.
@@ -105,20 +94,16 @@ public sealed partial class ResponsePage : Page
         var dialog = new ContentDialog
         {
             Title = "Delete avatar preset?",
-            Content =
-                $"Delete “{preset.Name}” for {preset.AvatarName}?",
+            Content = $"Delete “{preset.Name}” for {preset.AvatarName}?",
             PrimaryButtonText = "Delete",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = XamlRoot
         };
 
-        var result =
-            await dialog.ShowAsync();
-
-        if (result == ContentDialogResult.Primary)
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
         {
-            ViewModel!.DeleteSelectedResponsePreset();
+            ViewModel.DeleteSelectedResponsePreset();
         }
     }
 }
