@@ -9,7 +9,7 @@ using System.Linq;
 namespace FakeDilation.Controls;
 
 /// <summary>
-/// A minimal two‑line plot for brightness (0‑1) and pupil (0‑1).
+/// A minimal two-line plot for brightness (0-1) and pupil (0-1).
 /// </summary>
 public sealed partial class HistoryGraph : UserControl
 {
